@@ -1,0 +1,65 @@
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using VoipLiteUtilities.Models.Network;
+using Xunit;
+
+namespace VoipLiteUtilities.Tests
+{
+    public class MessageApiHandlerTests
+    {
+        public MessageApiHandlerTests()
+        {
+            TestServices.EnsureConfigured();
+        }
+
+        /// <summary>Hands a reply to OnResponse2 and gives the delegate it reached.</summary>
+        private static string Decode(HttpStatusCode status, string body)
+        {
+            var outcome = new TaskCompletionSource<string>();
+            var handler = new MessageApiHandler(
+                response => outcome.TrySetResult("response " + response),
+                (requestStatus, error) => outcome.TrySetResult($"error {requestStatus} {error}"));
+            handler.OnResponse2(new HttpHead(), new HttpResponseMessage(status) { Content = new StringContent(body) });
+            Assert.True(outcome.Task.Wait(5000), "no delegate was called");
+            return outcome.Task.Result;
+        }
+
+        [Theory]
+        [InlineData("{\"code\":\"SUCCESS\"}", true)]
+        [InlineData("{\"code\":\"200\"}", true)]
+        [InlineData("{\"code\":\"AUCENTICATION_FAIL\"}", false)]
+        [InlineData("{\"code\":\"success\"}", false)]
+        [InlineData("{\"returnCode\":0}", true)]
+        [InlineData("{\"returnCode\":\"0\"}", true)]
+        [InlineData("{\"returnCode\":90}", false)]
+        [InlineData("{\"returnCode\":\"7\"}", false)]
+        [InlineData("{\"message\":\"Unauthorized\"}", false)]
+        [InlineData("{\"message\":\"hello\"}", false)]
+        [InlineData("{\"code\":\"500\",\"returnCode\":\"0\"}", false)]
+        [InlineData("{\"returnCode\":\"0\",\"message\":\"Unauthorized\"}", true)]
+        [InlineData("[{\"id\":1}]", true)]
+        [InlineData("[]", false)]
+        [InlineData("{\"items\":[]}", true)]
+        public void DecodesJsonReplies(string body, bool success)
+        {
+            var expected = success ? "response " + body : "error Request_Complete " + body;
+            Assert.Equal(expected, Decode(HttpStatusCode.OK, body));
+        }
+
+        [Theory]
+        [InlineData("   ")]
+        [InlineData("true")]
+        [InlineData("{\"code\":}")]
+        public void RepliesThatAreNotJsonAreIllegal(string body)
+        {
+            Assert.Equal("error Request_Respose_Illage " + body, Decode(HttpStatusCode.OK, body));
+        }
+
+        [Fact]
+        public void NonOkStatusFailsWithoutBody()
+        {
+            Assert.Equal("error Request_Failed ", Decode(HttpStatusCode.Created, "{\"code\":\"SUCCESS\"}"));
+        }
+    }
+}
