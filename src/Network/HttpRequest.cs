@@ -271,6 +271,7 @@ namespace VoipLiteUtilities.Models.Network
                 };
             }
             var skipCookie = PrepareCookies2(header, ref handler);
+            PrepareProxy(ref handler);
 
             var client = new System.Net.Http.HttpClient(handler, true);
             if (!skipCookie)

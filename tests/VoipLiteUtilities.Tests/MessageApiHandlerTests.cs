@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Threading.Tasks;
 using VoipLiteUtilities.Models.Network;
 using Xunit;
 
@@ -16,13 +15,9 @@ namespace VoipLiteUtilities.Tests
         /// <summary>Hands a reply to OnResponse2 and gives the delegate it reached.</summary>
         private static string Decode(HttpStatusCode status, string body)
         {
-            var outcome = new TaskCompletionSource<string>();
-            var handler = new MessageApiHandler(
-                response => outcome.TrySetResult("response " + response),
-                (requestStatus, error) => outcome.TrySetResult($"error {requestStatus} {error}"));
-            handler.OnResponse2(new HttpHead(), new HttpResponseMessage(status) { Content = new StringContent(body) });
-            Assert.True(outcome.Task.Wait(5000), "no delegate was called");
-            return outcome.Task.Result;
+            var outcome = new Outcome();
+            outcome.ApiHandler().OnResponse2(new HttpHead(), new HttpResponseMessage(status) { Content = new StringContent(body) });
+            return outcome.Result;
         }
 
         [Theory]

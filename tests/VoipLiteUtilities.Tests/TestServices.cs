@@ -1,7 +1,9 @@
 using System;
+using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using VoipLiteTransport.Services;
+using VoipLiteUtilities.Models.Network;
 using Xunit;
 
 // HttpRequest's cookie and proxy, LiteAppEnv, the system proxy and Ioc.Default are process-wide.
@@ -10,7 +12,8 @@ using Xunit;
 namespace VoipLiteUtilities.Tests
 {
     /// <summary>
-    /// Configures Ioc.Default once, as the app does at start, with a NamedPipeClient for PipeName.
+    /// Does the app's start once: LiteAppEnv's values, and Ioc.Default with a NamedPipeClient for
+    /// PipeName.
     /// </summary>
     public static class TestServices
     {
@@ -18,6 +21,9 @@ namespace VoipLiteUtilities.Tests
 
         static TestServices()
         {
+            LiteAppEnv.UserAgent = "VoipLiteTests/1.0";
+            LiteAppEnv.DeviceLanguage = "en-US";
+            LiteAppEnv.ApiVersion = "7";
             Ioc.Default.ConfigureServices(new ServiceCollection()
                 .AddSingleton(new NamedPipeClient(PipeName))
                 .BuildServiceProvider());
@@ -26,5 +32,27 @@ namespace VoipLiteUtilities.Tests
         public static void EnsureConfigured()
         {
         }
+    }
+
+    /// <summary>
+    /// The first callback a handler made, as "response body", "saved path" or "error status text".
+    /// </summary>
+    public sealed class Outcome
+    {
+        private readonly TaskCompletionSource<string> _result = new TaskCompletionSource<string>();
+
+        public MessageApiHandler ApiHandler()
+        {
+            return new MessageApiHandler(body => _result.TrySetResult("response " + body),
+                (status, body) => _result.TrySetResult($"error {status} {body}"));
+        }
+
+        public DownloadHandler DownloadHandler()
+        {
+            return new DownloadHandler(path => _result.TrySetResult("saved " + path),
+                (status, message) => _result.TrySetResult($"error {status} {message}"));
+        }
+
+        public string Result => _result.Task.Wait(5000) ? _result.Task.Result : "no callback";
     }
 }
