@@ -1,5 +1,9 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using VoipLiteUtilities.Models.Network;
 using Xunit;
 
@@ -55,6 +59,28 @@ namespace VoipLiteUtilities.Tests
         public void NonOkStatusFailsWithoutBody()
         {
             Assert.Equal("error Request_Failed ", Decode(HttpStatusCode.Created, "{\"code\":\"SUCCESS\"}"));
+        }
+
+        [Fact]
+        public async Task UnauthorizedRepliesPostLogoutToTheHost()
+        {
+            foreach (var body in new[] { "{\"code\":\"AUCENTICATION_FAIL\"}", "{\"returnCode\":\"90\"}" })
+            {
+                using var pipe = new NamedPipeServerStream(TestServices.PipeName, PipeDirection.In);
+                var lines = Task.Run(async () =>
+                {
+                    await pipe.WaitForConnectionAsync();
+                    var reader = new StreamReader(pipe);
+                    return new[] { reader.ReadLine(), reader.ReadLine() };
+                });
+                Assert.Equal("error Request_Complete " + body, Decode(HttpStatusCode.OK, body));
+                var sent = await lines.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.Contains("logout_host", sent[0]);
+                Assert.Null(sent[1]);
+            }
+
+            // With no host serving the pipe the error is still reported, and nothing throws.
+            Assert.Equal("error Request_Complete {\"message\":\"Unauthorized\"}", Decode(HttpStatusCode.OK, "{\"message\":\"Unauthorized\"}"));
         }
     }
 }
