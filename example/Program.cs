@@ -46,45 +46,32 @@ namespace VoipLiteUtilities.Example
                 .BuildServiceProvider());
             var monitor = new NetworkMonitorTask(new ConsoleMonitor());
 
-            var api = new HttpHead();
-            if (api.TryCreateUri(args[0]))
-            {
-                var done = new ManualResetEventSlim();
-                var handler = new MessageApiHandler(
-                    body => { Console.WriteLine($"api: response {body}"); done.Set(); },
-                    (status, body) => { Console.WriteLine($"api: error {status} {body}"); done.Set(); });
-                HttpRequest.SendApiRequestSync(api, handler);
-                Wait(done, "api");
-            }
-            else
-            {
-                Console.WriteLine($"api: not an http or https address: {args[0]}");
-            }
-
+            Send("api", args[0], new HttpHead(), report => new MessageApiHandler(
+                body => report($"api: response {body}"),
+                (status, body) => report($"api: error {status} {body}")));
             if (args.Length == 3)
             {
-                var download = new HttpHead { SaveFilePath = args[2] };
-                if (download.TryCreateUri(args[1]))
-                {
-                    var done = new ManualResetEventSlim();
-                    var handler = new DownloadHandler(
-                        path => { Console.WriteLine($"download: saved {path}"); done.Set(); },
-                        (status, message) => { Console.WriteLine($"download: error {status} {message}"); done.Set(); });
-                    HttpRequest.SendApiRequestSync(download, handler);
-                    Wait(done, "download");
-                }
-                else
-                {
-                    Console.WriteLine($"download: not an http or https address: {args[1]}");
-                }
+                Send("download", args[1], new HttpHead { SaveFilePath = args[2] }, report => new DownloadHandler(
+                    path => report($"download: saved {path}"),
+                    (status, message) => report($"download: error {status} {message}")));
             }
 
             monitor.StopTask();
             return 0;
         }
 
-        private static void Wait(ManualResetEventSlim done, string job)
+        /// <summary>
+        /// Sends a GET of url to a handler whose callbacks print one line, and waits for that line.
+        /// </summary>
+        private static void Send(string job, string url, HttpHead head, Func<Action<string>, IResponseHandler> createHandler)
         {
+            if (!head.TryCreateUri(url))
+            {
+                Console.WriteLine($"{job}: not an http or https address: {url}");
+                return;
+            }
+            var done = new ManualResetEventSlim();
+            HttpRequest.SendApiRequestSync(head, createHandler(line => { Console.WriteLine(line); done.Set(); }));
             if (!done.Wait(CallbackLimit))
                 Console.WriteLine($"{job}: no callback within {CallbackLimit.TotalSeconds} s");
         }
