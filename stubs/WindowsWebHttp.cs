@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Security;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Security.Cryptography.Certificates;
@@ -17,24 +18,47 @@ using Windows.Web.Http.Headers;
 
 namespace Windows.Foundation
 {
-    /// <summary>An operation that is awaited for its result.</summary>
+    /// <summary>An operation that is awaited for its result, and can be cancelled.</summary>
     public interface IAsyncOperationWithProgress<TResult, TProgress>
     {
         TaskAwaiter<TResult> GetAwaiter();
+        void Cancel();
     }
 
     internal sealed class TaskOperation<TResult, TProgress> : IAsyncOperationWithProgress<TResult, TProgress>
     {
         private readonly Task<TResult> _task;
+        private readonly CancellationTokenSource _cancellation;
 
-        internal TaskOperation(Task<TResult> task)
+        internal TaskOperation(Task<TResult> task, CancellationTokenSource cancellation = null)
         {
             _task = task;
+            _cancellation = cancellation;
         }
 
         public TaskAwaiter<TResult> GetAwaiter()
         {
             return _task.GetAwaiter();
+        }
+
+        public void Cancel()
+        {
+            _cancellation?.Cancel();
+        }
+    }
+}
+
+namespace System
+{
+    public static class WindowsRuntimeSystemExtensions
+    {
+        /// <summary>Awaits the operation, cancelling it when the token is cancelled.</summary>
+        public static async Task<TResult> AsTask<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source, CancellationToken cancellationToken)
+        {
+            using (cancellationToken.Register(source.Cancel))
+            {
+                return await source;
+            }
         }
     }
 }
@@ -279,17 +303,17 @@ namespace Windows.Web.Http
 
         public IAsyncOperationWithProgress<HttpResponseMessage, HttpProgress> GetAsync(Uri uri)
         {
-            return Wrap(_client.GetAsync(uri));
+            return Wrap(token => _client.GetAsync(uri, token));
         }
 
         public IAsyncOperationWithProgress<HttpResponseMessage, HttpProgress> PostAsync(Uri uri, HttpStringContent content)
         {
-            return Wrap(_client.PostAsync(uri, content.Content));
+            return Wrap(token => _client.PostAsync(uri, content.Content, token));
         }
 
         public IAsyncOperationWithProgress<HttpResponseMessage, HttpProgress> DeleteAsync(Uri uri)
         {
-            return Wrap(_client.DeleteAsync(uri));
+            return Wrap(token => _client.DeleteAsync(uri, token));
         }
 
         public void Dispose()
@@ -297,9 +321,10 @@ namespace Windows.Web.Http
             _client.Dispose();
         }
 
-        private static IAsyncOperationWithProgress<HttpResponseMessage, HttpProgress> Wrap(Task<System.Net.Http.HttpResponseMessage> send)
+        private static IAsyncOperationWithProgress<HttpResponseMessage, HttpProgress> Wrap(Func<CancellationToken, Task<System.Net.Http.HttpResponseMessage>> send)
         {
-            return new TaskOperation<HttpResponseMessage, HttpProgress>(ReceiveAsync(send));
+            var cancellation = new CancellationTokenSource();
+            return new TaskOperation<HttpResponseMessage, HttpProgress>(ReceiveAsync(send(cancellation.Token)), cancellation);
         }
 
         private static async Task<HttpResponseMessage> ReceiveAsync(Task<System.Net.Http.HttpResponseMessage> send)

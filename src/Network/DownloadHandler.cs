@@ -63,9 +63,18 @@ namespace VoipLiteUtilities.Models.Network
 				return;
 			}
 
-			var outputStream = await responseMsg.Content.ReadAsBufferAsync();
-			// An empty or null body reports nothing to either delegate; the caller gets no
-			// callback at all.
+			IBuffer outputStream;
+			try
+			{
+				outputStream = await responseMsg.Content.ReadAsBufferAsync();
+			}
+			catch (Exception e)
+			{
+				LogUtil.Logger.Write(LogUtil.LogLevel.ERROR, $"OnResponse read content failed, url: {head.Uri}, {e.Message}");
+				_errorDelegate?.Invoke(RequestStatus.Request_Failed, "");
+				return;
+			}
+			// An empty or null body is reported as illegal, like a missing save path.
 			if (outputStream != null && outputStream.Length > 0)
 			{
 				// Up to 5 attempts, 100 ms apart, so a locked file delays the caller's thread by
@@ -97,6 +106,10 @@ namespace VoipLiteUtilities.Models.Network
 				// so the status alone does not signal failure; the message does.
 				_errorDelegate?.Invoke(RequestStatus.Request_Complete, "Failed to save file!!!");
 			}
+			else
+			{
+				_errorDelegate?.Invoke(RequestStatus.Request_Respose_Illage, "response body empty");
+			}
 		}
 		public async void OnResponse2(HttpHead head, System.Net.Http.HttpResponseMessage responseMsg)
 		{
@@ -125,7 +138,17 @@ namespace VoipLiteUtilities.Models.Network
 				return;
 			}
 
-			var outputStream = await responseMsg.Content.ReadAsStreamAsync();
+			Stream outputStream;
+			try
+			{
+				outputStream = await responseMsg.Content.ReadAsStreamAsync();
+			}
+			catch (Exception e)
+			{
+				LogUtil.Logger.Write(LogUtil.LogLevel.ERROR, $"OnResponse2 read content failed, url: {head.Uri}, {e.Message}");
+				_errorDelegate?.Invoke(RequestStatus.Request_Failed, "");
+				return;
+			}
 			// Stream.Length throws on streams that cannot seek, so this path relies on the content
 			// stream being seekable.
 			if (outputStream != null && outputStream.Length > 0)
@@ -135,8 +158,9 @@ namespace VoipLiteUtilities.Models.Network
 					try
 					{
 						using FileStream fileStream = File.Open(head.SaveFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
-						// On a retry the stream position is already at its end after a failed
-						// partial copy, so later attempts may write an empty file.
+						// A failed partial copy leaves the stream part way, so each attempt starts
+						// from the beginning of the body.
+						outputStream.Position = 0;
 						outputStream.CopyTo(fileStream);
 						_responseDelegate?.Invoke(head.SaveFilePath);
 						return;
@@ -153,6 +177,10 @@ namespace VoipLiteUtilities.Models.Network
 					}
 				}
 				_errorDelegate?.Invoke(RequestStatus.Request_Complete, "Failed to save file!!!");
+			}
+			else
+			{
+				_errorDelegate?.Invoke(RequestStatus.Request_Respose_Illage, "response body empty");
 			}
 		}
 

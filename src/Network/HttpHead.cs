@@ -35,7 +35,7 @@ namespace VoipLiteUtilities.Models.Network
 		/// Only these characters are percent-encoded by UrlEncode; spaces and non-ASCII pass
 		/// through unchanged.
 		/// </summary>
-		static readonly string reservedCharacters = "!#$&'()*+,/:;=?@[]";
+		static readonly string reservedCharacters = "!#$%&'()*+,/:;=?@[]";
 
 		public HttpHead()
 		{

@@ -42,6 +42,7 @@ namespace VoipLiteUtilities.Models.Network
             set
             {
                 _cookie = value;
+                _cookies.Clear();
                 if (!string.IsNullOrEmpty(_cookie))
                 {
                     var cookies = _cookie.Trim().Split(';',StringSplitOptions.RemoveEmptyEntries);
@@ -248,6 +249,7 @@ namespace VoipLiteUtilities.Models.Network
                 PrepareHeader(ref client, header);
             var response = await SendRequest(() => client.GetAsync(header.Uri), header.Uri?.ToString(), maxRetries, timeout);
             responseHandler?.OnResponse(header, response);
+            client.Dispose();
         }
 
         private static async Task GetRequest2(HttpHead header, IResponseHandler responseHandler, int maxRetries, int timeout)
@@ -274,11 +276,13 @@ namespace VoipLiteUtilities.Models.Network
             PrepareProxy(ref handler);
 
             var client = new System.Net.Http.HttpClient(handler, true);
+            client.Timeout = TimeSpan.FromMilliseconds(timeout);
             if (!skipCookie)
                 PrepareHeader2(ref client, header);
 
             var response = await SendRequest2(() => client.GetAsync(header.Uri), header.Uri?.ToString(), maxRetries, timeout);
             responseHandler?.OnResponse2(header, response);
+            client.Dispose();
         }
 
         private static bool PrepareCookies2(HttpHead header, ref System.Net.Http.HttpClientHandler handler)
@@ -372,6 +376,7 @@ namespace VoipLiteUtilities.Models.Network
 
             var response = await SendRequest(() => client.PostAsync(header.Uri, httpContent), header.Uri?.ToString(), maxRetries, timeout);
             responseHandler?.OnResponse(header, response);
+            client.Dispose();
         }
 
         private static async Task PostRequest2(HttpHead header, IResponseHandler responseHandler, int maxRetries, int timeout)
@@ -398,6 +403,7 @@ namespace VoipLiteUtilities.Models.Network
             PrepareProxy(ref handler);
 
             var client = new System.Net.Http.HttpClient(handler, true);
+            client.Timeout = TimeSpan.FromMilliseconds(timeout);
             if (!skipCookie)
                 PrepareHeader2(ref client, header);
 
@@ -406,6 +412,7 @@ namespace VoipLiteUtilities.Models.Network
 
             var response = await SendRequest2(() => client.PostAsync(header.Uri, payLoad), header.Uri?.ToString(), maxRetries, timeout);
             responseHandler?.OnResponse2(header, response);
+            client.Dispose();
         }
 
         private static System.Net.CookieContainer CreateCookieContainer2(System.Uri address, string cookie)
@@ -481,7 +488,7 @@ namespace VoipLiteUtilities.Models.Network
         {
             string host = header.Host;
             if (string.IsNullOrEmpty(host)) return true;
-            if(_domainWhiteList.Any(domain => host.EndsWith(domain))) return false;
+            if(_domainWhiteList.Any(domain => host == domain || host.EndsWith("." + domain))) return false;
             return true;//Skip cookies for all other domains
         }
 
@@ -493,7 +500,8 @@ namespace VoipLiteUtilities.Models.Network
             {
                 try
                 {
-                    response = await sendRequest();
+                    using var cancellation = new CancellationTokenSource(timeout);
+                    response = await sendRequest().AsTask(cancellation.Token);
                     break;
                 }
                 catch (TaskCanceledException)
@@ -558,6 +566,7 @@ namespace VoipLiteUtilities.Models.Network
 
             var response = await SendRequest(() => client.DeleteAsync(header.Uri), header.Uri?.ToString(), maxRetries, timeout);
             responseHandler?.OnResponse(header, response);
+            client.Dispose();
         }
 
         private static async Task DeleteRequest2(HttpHead header, IResponseHandler responseHandler, int maxRetries, int timeout)
@@ -584,11 +593,13 @@ namespace VoipLiteUtilities.Models.Network
             PrepareProxy(ref handler);
 
             var client = new System.Net.Http.HttpClient(handler, true);
+            client.Timeout = TimeSpan.FromMilliseconds(timeout);
             if (!skipCookie)
                 PrepareHeader2(ref client, header);
 
             var response = await SendRequest2(() => client.DeleteAsync(header.Uri), header.Uri?.ToString(), maxRetries, timeout);
             responseHandler?.OnResponse2(header, response);
+            client.Dispose();
         }
 
 

@@ -56,7 +56,17 @@ namespace VoipLiteUtilities.Models.Network
 
             // The body is read only after OnLog, so the logged "response error" line shows the
             // content object rather than its text.
-            var strContent = await responseMsg.Content.ReadAsStringAsync();
+            string strContent;
+            try
+            {
+                strContent = await responseMsg.Content.ReadAsStringAsync();
+            }
+            catch (Exception e)
+            {
+                LogUtil.Logger.Write(LogUtil.LogLevel.ERROR, $"OnResponse read content failed, url: {head.Uri}, {e.Message}");
+                _errorDelegate?.Invoke(HttpHead.RequestStatus.Request_Failed, "");
+                return;
+            }
 
             LogUtil.Logger.Write(LogUtil.LogLevel.DEBUG, $"OnResponse {head.Uri} {strContent}");
 
@@ -307,7 +317,17 @@ namespace VoipLiteUtilities.Models.Network
 
             OnLog2(head, responseMsg);
 
-            var strContent = await responseMsg.Content.ReadAsStringAsync();
+            string strContent;
+            try
+            {
+                strContent = await responseMsg.Content.ReadAsStringAsync();
+            }
+            catch (Exception e)
+            {
+                LogUtil.Logger.Write(LogUtil.LogLevel.ERROR, $"OnResponse2 read content failed, url: {head.Uri}, {e.Message}");
+                _errorDelegate?.Invoke(HttpHead.RequestStatus.Request_Failed, "");
+                return;
+            }
 
             var jToken = ParseStringToJToken(strContent);
 

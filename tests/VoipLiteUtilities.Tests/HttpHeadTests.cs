@@ -25,8 +25,8 @@ namespace VoipLiteUtilities.Tests
         [Fact]
         public void UrlEncodeEncodesReservedCharactersOnly()
         {
-            Assert.Equal("a b%21%23%24%26%27%28%29%2A%2B%2C%2F%3A%3B%3D%3F%40%5B%5D-_.~é",
-                HttpHead.UrlEncode("a b!#$&'()*+,/:;=?@[]-_.~é"));
+            Assert.Equal("a b%21%23%24%25%26%27%28%29%2A%2B%2C%2F%3A%3B%3D%3F%40%5B%5D-_.~é",
+                HttpHead.UrlEncode("a b!#$%&'()*+,/:;=?@[]-_.~é"));
         }
     }
 }

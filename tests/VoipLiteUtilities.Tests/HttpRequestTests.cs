@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using VoipLiteTransport.Services;
 using VoipLiteUtilities.Models.Network;
@@ -127,6 +129,39 @@ namespace VoipLiteUtilities.Tests
 
                 Assert.Equal("response {}", Send(Head(server.Url + "/v1/me")));
                 Assert.DoesNotContain(sessionHeaders, server.Requests.Last().Headers.ContainsKey);
+                Assert.Equal("response {}", Send(new HttpHead { Uri = new Uri("http://chat.notmessenger.example/v1/me") }));
+                Assert.DoesNotContain(sessionHeaders, server.Requests.Last().Headers.ContainsKey);
+            }
+        }
+
+        [Fact]
+        public void EachRequestReleasesItsConnection()
+        {
+            using var server = new LoopbackServer(r => Json("{}")) { KeepOpen = true };
+            foreach (var systemNetHttp in new[] { false, true })
+            {
+                if (systemNetHttp)
+                    HttpRequest.ProxyInfomation = new ProxyInfo { ProxyServer = server.Authority };
+                Assert.Equal("response {}", Send(Head(server.Url + "/v1/me")));
+            }
+            Assert.True(SpinWait.SpinUntil(() => server.ClosedByClient == 2, 5000));
+        }
+
+        [Fact]
+        public void StalledRequestGivesUpAfterItsTimeout()
+        {
+            using var server = new LoopbackServer(r =>
+            {
+                Thread.Sleep(4000);
+                return Json("{}");
+            });
+            foreach (var systemNetHttp in new[] { false, true })
+            {
+                if (systemNetHttp)
+                    HttpRequest.ProxyInfomation = new ProxyInfo { ProxyServer = server.Authority };
+                var clock = Stopwatch.StartNew();
+                HttpRequest.SendApiRequestSync(Head(server.Url + "/v1/me"), new Outcome().ApiHandler(), maxRetries: 1, timeout: 500);
+                Assert.InRange(clock.ElapsedMilliseconds, 500, 3000);
             }
         }
 
@@ -221,6 +256,21 @@ namespace VoipLiteUtilities.Tests
             outcome = new Outcome();
             HttpRequest.SendApiRequestSync(Head(server.Url + "/file"), outcome.DownloadHandler());
             Assert.Equal("error Request_Respose_Illage save path file empty", outcome.Result);
+        }
+
+        [Fact]
+        public void DownloadRetryWritesTheWholeBody()
+        {
+            var bytes = Encoding.UTF8.GetBytes("downloaded body");
+            var head = new HttpHead { SaveFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin") };
+            var outcome = new Outcome();
+            outcome.DownloadHandler().OnResponse2(head, new System.Net.Http.HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new System.Net.Http.StreamContent(new FailingOnceStream(bytes))
+            });
+            Assert.Equal("saved " + head.SaveFilePath, outcome.Result);
+            Assert.Equal(bytes, File.ReadAllBytes(head.SaveFilePath));
+            File.Delete(head.SaveFilePath);
         }
     }
 }

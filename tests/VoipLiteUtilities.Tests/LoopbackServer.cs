@@ -8,6 +8,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace VoipLiteUtilities.Tests
@@ -15,7 +16,8 @@ namespace VoipLiteUtilities.Tests
     /// <summary>
     /// An HTTP/1.1 server on 127.0.0.1 (HTTPS when given a certificate) that records each request
     /// and answers it with the test's reply, one request a connection. A request in absolute form
-    /// reaches it as a proxy.
+    /// reaches it as a proxy. With KeepOpen it leaves each connection to the client to close, and
+    /// counts those closed.
     /// </summary>
     public sealed class LoopbackServer : IDisposable
     {
@@ -62,6 +64,9 @@ namespace VoipLiteUtilities.Tests
         public string Authority { get; }
         public string Url { get; }
         public ConcurrentQueue<Request> Requests { get; } = new ConcurrentQueue<Request>();
+        public bool KeepOpen { get; set; }
+        public int ClosedByClient => _closedByClient;
+        private int _closedByClient;
 
         public void Dispose()
         {
@@ -101,11 +106,13 @@ namespace VoipLiteUtilities.Tests
                     var request = ReadRequest(stream);
                     Requests.Enqueue(request);
                     var reply = _respond(request);
-                    var head = $"HTTP/1.1 {reply.Status} Status\r\nContent-Length: {reply.Body.Length}\r\nConnection: close\r\n"
-                        + string.Concat(reply.Headers.Select(h => h + "\r\n")) + "\r\n";
+                    var head = $"HTTP/1.1 {reply.Status} Status\r\nContent-Length: {reply.Body.Length}\r\n"
+                        + (KeepOpen ? "" : "Connection: close\r\n") + string.Concat(reply.Headers.Select(h => h + "\r\n")) + "\r\n";
                     stream.Write(Encoding.ASCII.GetBytes(head));
                     stream.Write(reply.Body);
                     stream.Flush();
+                    if (KeepOpen && stream.ReadByte() < 0)
+                        Interlocked.Increment(ref _closedByClient);
                 }
                 catch (Exception)
                 {

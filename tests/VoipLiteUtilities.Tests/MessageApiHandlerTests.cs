@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using VoipLiteUtilities.Models.Network;
 using Xunit;
@@ -59,6 +60,15 @@ namespace VoipLiteUtilities.Tests
         public void NonOkStatusFailsWithoutBody()
         {
             Assert.Equal("error Request_Failed ", Decode(HttpStatusCode.Created, "{\"code\":\"SUCCESS\"}"));
+        }
+
+        [Fact]
+        public void BodyThatCannotBeReadFails()
+        {
+            var outcome = new Outcome();
+            var body = new StreamContent(new FailingOnceStream(Encoding.UTF8.GetBytes("{\"code\":\"SUCCESS\"}")));
+            outcome.ApiHandler().OnResponse2(new HttpHead(), new HttpResponseMessage(HttpStatusCode.OK) { Content = body });
+            Assert.Equal("error Request_Failed ", outcome.Result);
         }
 
         [Fact]

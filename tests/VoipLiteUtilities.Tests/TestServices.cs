@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
@@ -54,5 +55,27 @@ namespace VoipLiteUtilities.Tests
         }
 
         public string Result => _result.Task.Wait(5000) ? _result.Task.Result : "no callback";
+    }
+
+    /// <summary>
+    /// A reply body whose first read fails after the stream has moved to its end, as a dropped
+    /// connection leaves it; later reads work.
+    /// </summary>
+    public sealed class FailingOnceStream : MemoryStream
+    {
+        private bool _failed;
+
+        public FailingOnceStream(byte[] bytes) : base(bytes)
+        {
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (_failed)
+                return base.Read(buffer, offset, count);
+            _failed = true;
+            Position = Length;
+            throw new IOException("connection dropped");
+        }
     }
 }
