@@ -195,9 +195,8 @@ namespace VoipLiteUtilities.Models.NetWorkEvent
 
         private void NetworkProcess(object o)
         {
-            if (o is CancellationToken)
+            if (o is CancellationToken token)
             {
-                var token = (CancellationToken)o;
                 while (!token.IsCancellationRequested)
                 {
                     try

@@ -227,7 +227,7 @@ namespace VoipLiteUtilities.Models.Network
 			{
 				// Multiple values for one header are joined with commas, e.g. two Vary values
 				// become "a,b".
-				var val = $"{string.Join(",", header.Value)}";
+				var val = string.Join(",", header.Value);
 				if (header.Key.Contains("set-cookie", StringComparison.OrdinalIgnoreCase))
 				{
 					val = "******";

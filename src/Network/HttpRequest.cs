@@ -46,15 +46,15 @@ namespace VoipLiteUtilities.Models.Network
                 if (!string.IsNullOrEmpty(_cookie))
                 {
                     var cookies = _cookie.Trim().Split(';',StringSplitOptions.RemoveEmptyEntries);
-                    foreach (var item1 in cookies)
+                    foreach (var item in cookies)
                     {
-                        if (!string.IsNullOrEmpty(item1))
+                        if (!string.IsNullOrEmpty(item))
                         {
-                            int index = item1.IndexOf("=");
+                            int index = item.IndexOf("=");
                             if (index > 0)
                             {
-                                var name = item1.Substring(0, index).Trim();
-                                var cookieValue = item1.Substring(index+1).Trim();
+                                var name = item.Substring(0, index).Trim();
+                                var cookieValue = item.Substring(index+1).Trim();
                                 _cookies[name] = cookieValue;
                             }
                         }
